@@ -8,6 +8,14 @@ using System.Runtime.CompilerServices;
 namespace System;
 
 /// <summary>
+/// Receives progress updates; Progress&lt;T&gt; is the implementation.
+/// </summary>
+public interface IProgress<in T>
+{
+    void Report(T value);
+}
+
+/// <summary>
 /// Captures the synchronization context current at construction, so handlers run on the creating
 /// thread, such as a UI thread. Without one, a plain context posts to the thread pool.
 /// </summary>
@@ -353,6 +361,23 @@ public struct ValueTuple<T1, T2>(T1 item1, T2 item2) : IEquatable<ValueTuple<T1,
     public override int GetHashCode() => TupleHash.Combine(Item1, Item2);
 
     public override string ToString() => TupleHash.Show(Item1, Item2);
+}
+
+public struct ValueTuple<T1, T2, T3>(T1 item1, T2 item2, T3 item3) : IEquatable<ValueTuple<T1, T2, T3>>
+{
+    public T1 Item1 = item1;
+    public T2 Item2 = item2;
+    public T3 Item3 = item3;
+
+    public bool Equals(ValueTuple<T1, T2, T3> o) =>
+        Collections.Generic.EqualityComparer<T1>.Default.Equals(Item1, o.Item1) &&
+        Collections.Generic.EqualityComparer<T2>.Default.Equals(Item2, o.Item2) &&
+        Collections.Generic.EqualityComparer<T3>.Default.Equals(Item3, o.Item3);
+    public override bool Equals(object obj) => obj is ValueTuple<T1, T2, T3> o && Equals(o);
+
+    public override int GetHashCode() => TupleHash.Combine(Item1, Item2, Item3);
+
+    public override string ToString() => TupleHash.Show(Item1, Item2, Item3);
 }
 
 public readonly struct Index : IEquatable<Index>

@@ -287,4 +287,93 @@ namespace System.Net.Http
     {
         public bool AllowAutoRedirect { get; set; } = true;
     }
+
+    public enum HttpCompletionOption
+    {
+        ResponseContentRead,
+        ResponseHeadersRead,
+    }
+
+    /// <summary>
+    /// Sends each request over a connection of its own through HttpWire.Exchange, on a worker
+    /// task. Cancelling the token, or running past Timeout, closes that connection.
+    /// </summary>
+    public class HttpClient : IDisposable
+    {
+        readonly HttpMessageHandler handler;
+
+        public HttpClient() : this(new HttpClientHandler()) { }
+        public HttpClient(HttpMessageHandler handler) => this.handler = handler;
+
+        public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(100);
+        public HttpRequestHeaders DefaultRequestHeaders { get; } = new HttpRequestHeaders();
+        public Uri BaseAddress { get; set; }
+
+        public Task<HttpResponseMessage> GetAsync(string requestUri, CancellationToken token = default) =>
+            GetAsync(requestUri, HttpCompletionOption.ResponseContentRead, token);
+        public Task<HttpResponseMessage> GetAsync(Uri requestUri, CancellationToken token = default) =>
+            SendAsync(new HttpRequestMessage(HttpMethod.Get, requestUri), HttpCompletionOption.ResponseContentRead, token);
+        public Task<HttpResponseMessage> GetAsync(string requestUri, HttpCompletionOption option, CancellationToken token = default) =>
+            SendAsync(new HttpRequestMessage(HttpMethod.Get, requestUri), option, token);
+        public Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content, CancellationToken token = default) =>
+            SendAsync(new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = content }, HttpCompletionOption.ResponseContentRead, token);
+        public Task<HttpResponseMessage> PostAsync(Uri requestUri, HttpContent content, CancellationToken token = default) =>
+            SendAsync(new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = content }, HttpCompletionOption.ResponseContentRead, token);
+
+        public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,
+            HttpCompletionOption option = HttpCompletionOption.ResponseContentRead, CancellationToken token = default) =>
+            TaskEx.Run(() =>
+            {
+                using (var linked = CancellationTokenSource.CreateLinkedTokenSource(token))
+                {
+                    linked.CancelAfter(Timeout);
+                    // A 301/302/303/307/308 with a Location is followed (up to 50 times) unless the
+                    // handler turns that off. 307 and 308 repeat the request as it was; the others
+                    // go on with a GET without a body, as browsers do.
+                    for (int hops = 0; ; hops++)
+                    {
+                        var response = Exchange(request, option, linked);
+                        int code = (int)response.StatusCode;
+                        var location = response.Headers.Location;
+                        if (hops == 50 || location == null || (handler as HttpClientHandler)?.AllowAutoRedirect == false
+                            || !(code == 301 || code == 302 || code == 303 || code == 307 || code == 308))
+                            return response;
+                        response.Dispose();
+                        request.RequestUri = new Uri(response.RequestMessage.RequestUri, location);
+                        if (code != 307 && code != 308 && request.Method != HttpMethod.Head)
+                        {
+                            request.Method = HttpMethod.Get;
+                            request.Content = null;
+                        }
+                    }
+                }
+            }, token);
+
+        HttpResponseMessage Exchange(HttpRequestMessage request, HttpCompletionOption option, CancellationTokenSource linked)
+        {
+            if (!request.RequestUri.IsAbsoluteUri)
+                request.RequestUri = new Uri(BaseAddress ?? throw new InvalidOperationException("A relative address needs a BaseAddress."), request.RequestUri);
+            var closing = default(CancellationTokenRegistration);
+            try
+            {
+                // The socket is closed when the token fires, so a blocked connect or read ends.
+                // Once the answer is back (its headers only, for ResponseHeadersRead), cancelling
+                // no longer touches it.
+                var response = HttpWire.Exchange(request.RequestUri, request.Method, request.Content?.Bytes(), request.Content?.Headers,
+                    DefaultRequestHeaders, request.Headers, option, socket => closing = linked.Token.Register(socket.Close), linked.Token);
+                response.RequestMessage = request;
+                return response;
+            }
+            catch (Exception e) when (linked.IsCancellationRequested && !(e is OperationCanceledException))
+            {
+                throw new OperationCanceledException("The request was canceled or ran past its Timeout.", e, linked.Token);
+            }
+            finally
+            {
+                closing.Dispose();
+            }
+        }
+
+        public void Dispose() => handler.Dispose();
+    }
 }

@@ -550,6 +550,19 @@ namespace System.Net.Http
             public override TlsAuthentication GetAuthentication() => new Authentication(host);
         }
 
+        private sealed partial class Client
+        {
+            /// <summary>
+            /// BouncyCastle's own crypto does the TLS work, with fresh randomness for each
+            /// connection.
+            /// </summary>
+            public Client(string host)
+                : base(new Org.BouncyCastle.Tls.Crypto.Impl.BC.BcTlsCrypto(new Org.BouncyCastle.Security.SecureRandom()))
+            {
+                this.host = host;
+            }
+        }
+
         private sealed class Authentication : TlsAuthentication
         {
             private string host;

@@ -84,6 +84,49 @@ namespace System.Runtime.CompilerServices
     }
 
     /// <summary>
+    /// The state machine the compiler generates for each async method; the builders resume it
+    /// through MoveNext.
+    /// </summary>
+    public interface IAsyncStateMachine
+    {
+        void MoveNext();
+        void SetStateMachine(IAsyncStateMachine stateMachine);
+    }
+
+    /// <summary>
+    /// An awaiter: OnCompleted schedules the continuation for when the awaited operation ends.
+    /// </summary>
+    public interface INotifyCompletion
+    {
+        void OnCompleted(Action continuation);
+    }
+
+    public interface ICriticalNotifyCompletion : INotifyCompletion
+    {
+        void UnsafeOnCompleted(Action continuation);
+    }
+
+    /// <summary>
+    /// Names the elements of a tuple in a signature; the compiler reads it by full name.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Property | AttributeTargets.Field |
+        AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
+    public sealed class TupleElementNamesAttribute : Attribute
+    {
+        public TupleElementNamesAttribute(string?[] transformNames)
+        {
+            TransformNames = transformNames;
+        }
+
+        public Collections.Generic.IList<string?> TransformNames { get; }
+    }
+
+    /// <summary>
+    /// Marks init accessors, which records and init-only properties use.
+    /// </summary>
+    public static class IsExternalInit { }
+
+    /// <summary>
     /// Boxes a struct state machine once, so every await in the method resumes the same copy with
     /// the same locals.
     /// </summary>
@@ -409,6 +452,38 @@ namespace System.Runtime.CompilerServices
         }
     }
 
+    /// <summary>
+    /// Backs async methods that return ValueTask by handing on to the Task builder, so the
+    /// ValueTask completes, faults or cancels as the method does.
+    /// </summary>
+    public struct AsyncValueTaskMethodBuilder
+    {
+        private AsyncTaskMethodBuilder builder;
+
+        public static AsyncValueTaskMethodBuilder Create() => default(AsyncValueTaskMethodBuilder);
+
+        public ValueTask Task => new ValueTask(builder.Task);
+
+        public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
+            => builder.Start(ref stateMachine);
+
+        public void SetStateMachine(IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
+
+        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : INotifyCompletion
+            where TStateMachine : IAsyncStateMachine
+            => builder.AwaitOnCompleted(ref awaiter, ref stateMachine);
+
+        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : ICriticalNotifyCompletion
+            where TStateMachine : IAsyncStateMachine
+            => builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+
+        public void SetResult() => builder.SetResult();
+
+        public void SetException(Exception exception) => builder.SetException(exception);
+    }
+
     internal static class TaskResults
     {
         public static void Fail<T>(TaskCompletionSource<T> source, Exception exception)
@@ -552,6 +627,34 @@ namespace System.Runtime.CompilerServices
             TaskResults.ThrowIfFailed(task);
             // Reached only for a task that ran to completion, so Result does not throw here.
             return task.Result;
+        }
+    }
+
+    /// <summary>
+    /// What TaskEx.Yield returns. Awaiting it always yields: the rest of the method is posted to
+    /// the current synchronization context when it is not the default one, else queued to the
+    /// thread pool.
+    /// </summary>
+    public readonly struct YieldAwaitable
+    {
+        public YieldAwaiter GetAwaiter() => default(YieldAwaiter);
+
+        public readonly struct YieldAwaiter : ICriticalNotifyCompletion
+        {
+            public bool IsCompleted => false;
+
+            public void OnCompleted(Action continuation) => UnsafeOnCompleted(continuation);
+
+            public void UnsafeOnCompleted(Action continuation)
+            {
+                var context = SynchronizationContext.Current;
+                if (context != null && context.GetType() != typeof(SynchronizationContext))
+                    context.Post(state => ((Action)state!).Invoke(), continuation);
+                else
+                    ThreadPool.QueueUserWorkItem(state => ((Action)state!).Invoke(), continuation);
+            }
+
+            public void GetResult() { }
         }
     }
 

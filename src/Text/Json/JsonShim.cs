@@ -47,6 +47,25 @@ namespace System.Text.Json
         };
     }
 
+    /// <summary>Web means camelCase property names.</summary>
+    public enum JsonSerializerDefaults
+    {
+        General,
+        Web,
+    }
+
+    public enum JsonValueKind
+    {
+        Undefined,
+        Object,
+        Array,
+        String,
+        Number,
+        True,
+        False,
+        Null,
+    }
+
     public class JsonException : Exception
     {
         public JsonException() { }
