@@ -18,7 +18,8 @@ namespace WelmeVoSetup;
 /// the shortcuts, the welmevo:// link and the Windows settings page.</summary>
 static class Installer
 {
-    public static string Site => "https://launcher.example";
+    /// <summary>The website; WELMEVO_SITE, when set, points it elsewhere (a local copy of the site).</summary>
+    public static string Site => Environment.GetEnvironmentVariable("WELMEVO_SITE") ?? "https://launcher.example";
 
     public static bool IsBeta { get; private set; }
     public static string AppName => IsBeta ? "VetraBLOX Beta" : "VetraBLOX";
