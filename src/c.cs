@@ -192,7 +192,7 @@ public static class PathEx
             return ".";
 
         var fromParts = from.Split(IO.Path.DirectorySeparatorChar);
-        var toParts = to.Split(IO.Path.DirectorySeparatorChar);
+        var toParts = to.TrimEnd(IO.Path.DirectorySeparatorChar).Split(IO.Path.DirectorySeparatorChar);
 
         var common = 0;
         while (common < fromParts.Length && common < toParts.Length &&

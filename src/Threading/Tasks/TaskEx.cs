@@ -213,15 +213,17 @@ namespace System.Threading.Tasks
                 registration = token.Register(() =>
                 {
                     // If the token is already canceled, Register runs this callback at once on
-                    // this thread. The task becomes canceled and the timer is removed before it is
+                    // this thread. The task becomes canceled and the timer is disposed before it is
                     // armed.
                     if (source.TrySetCanceled())
                         Cleanup();
                 });
 
-            // Lastly, change the timer to start at the right interval
+            // Lastly, change the timer to start at the right interval. A token canceled by then
+            // (on this thread or another) has disposed the timer, and the task is already
+            // canceled.
             if (milliseconds >= 0)
-                timer.Change(milliseconds, Timeout.Infinite);
+                try { timer.Change(milliseconds, Timeout.Infinite); } catch (ObjectDisposedException) { }
             // For a negative delay the timer stays disarmed, so only the token can complete the
             // task. The entry stays in PendingTimers until that happens.
             return source.Task;
