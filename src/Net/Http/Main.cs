@@ -493,11 +493,12 @@ namespace System.Net.Http
                 if (entry.Count >= 2 && entry[0] is int kind)
                 {
                     string name = entry[1]?.ToString() ?? "";
-                    // In subjectAltName, kind 2 is a DNS name and kind 7 an IP address. The
-                    // subject common name is never consulted, so a certificate without SANs fails.
+                    // In subjectAltName, kind 2 is a DNS name and kind 7 an IP address, which
+                    // BouncyCastle gives as "#" and the address bytes in hex. The subject common
+                    // name is never consulted, so a certificate without SANs fails.
                     if (kind == 2 && DnsMatches(name, host))
                         return true;
-                    if (kind == 7 && IsIpAddress(host) && name == host)
+                    if (kind == 7 && IsIpAddress(host) && name.Equals("#" + Hex.Of(IPAddress.Parse(host).GetAddressBytes()), StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             }
@@ -538,6 +539,14 @@ namespace System.Net.Http
             /// </summary>
             protected override ProtocolVersion[] GetSupportedVersions() =>
                 ProtocolVersion.TLSv13.DownTo(ProtocolVersion.TLSv12);
+
+            /// <summary>
+            /// BouncyCastle's default suites are TLS 1.2 ones only; a server that picks TLS 1.3
+            /// needs one of its own suites offered as well.
+            /// </summary>
+            protected override int[] GetSupportedCipherSuites() =>
+                new[] { CipherSuite.TLS_AES_128_GCM_SHA256, CipherSuite.TLS_AES_256_GCM_SHA384, CipherSuite.TLS_CHACHA20_POLY1305_SHA256 }
+                    .Concat(base.GetSupportedCipherSuites()).ToArray();
 
             protected override IList GetSniServerNames()
             {
