@@ -67,6 +67,13 @@ public class NetTests
         var form = await http.PostAsync("/echo", new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("a b", "c&d") }));
         Assert.That(await form.Content.ReadAsStringAsync(), Does.EndWith("application/x-www-form-urlencoded\r\nContent-Length: 11\r\n\r\na%20b=c%26d"));
 
+        var parts = new MultipartFormDataContent();
+        parts.Add(new StringContent("v"), "field");
+        parts.Add(new StreamContent(new MemoryStream([65])), "file", "a.bin");
+        Assert.That(await (await http.PostAsync("/echo", parts)).Content.ReadAsStringAsync(), Does.Match(
+            "(?s)Content-Type: multipart/form-data; boundary=(WelmeVo\\w+)\r\n.*\r\n\r\n--\\1\r\nContent-Disposition: form-data; name=\"field\"\r\n" +
+            "Content-Type: text/plain; charset=utf-8\r\n\r\nv\r\n--\\1\r\nContent-Disposition: form-data; name=\"file\"; filename=\"a.bin\"\r\n\r\nA\r\n--\\1--\r\n$"));
+
         var head = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, "/length"));
         Assert.That(head.Content.Headers.ContentLength, Is.EqualTo(5));
         Assert.That(await head.Content.ReadAsByteArrayAsync(), Is.Empty);

@@ -213,7 +213,7 @@ namespace System.Threading.Tasks
                 registration = token.Register(() =>
                 {
                     // If the token is already canceled, Register runs this callback at once on
-                    // this thread. The task becomes canceled and the timer is disposed before it is
+                    // this thread. The task becomes canceled and the timer is removed before it is
                     // armed.
                     if (source.TrySetCanceled())
                         Cleanup();
