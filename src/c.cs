@@ -192,7 +192,7 @@ public static class PathEx
             return ".";
 
         var fromParts = from.Split(IO.Path.DirectorySeparatorChar);
-        var toParts = to.TrimEnd(IO.Path.DirectorySeparatorChar).Split(IO.Path.DirectorySeparatorChar);
+        var toParts = to.Split(IO.Path.DirectorySeparatorChar);
 
         var common = 0;
         while (common < fromParts.Length && common < toParts.Length &&
@@ -203,9 +203,11 @@ public static class PathEx
         if (common == 0)
             return to;
 
-        // One ".." per remaining base segment; from C:\a\b to C:\a\c\d gives ..\c\d.
+        // One ".." per remaining base segment; from C:\a\b to C:\a\c\d gives ..\c\d. The target's
+        // trailing separator stays after a part of its own (C:\a to C:\a\b\ gives b\), but alone it
+        // adds nothing (C:\a\b to C:\a\ gives ..).
         return string.Join(IO.Path.DirectorySeparatorChar.ToString(),
-            Enumerable.Repeat("..", fromParts.Length - common).Concat(toParts.Skip(common)).ToArray());
+            Enumerable.Repeat("..", fromParts.Length - common).Concat(toParts.Skip(common).Where((part, i) => i > 0 || part.Length > 0)).ToArray());
     }
 }
 
@@ -242,11 +244,11 @@ public static class TimeShims
     private static readonly DateTime Epoch = new(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
     /// <summary>
-    /// Floor rounds times before the epoch toward negative infinity; half a second before gives -1,
-    /// not 0.
+    /// Counts whole ticks, so the last tick before a boundary never rounds up into it. Floor rounds
+    /// times before the epoch toward negative infinity; half a second before gives -1, not 0.
     /// </summary>
-    public static long ToUnixTimeSeconds(this DateTimeOffset time) => (long)Math.Floor((time.UtcDateTime - Epoch).TotalSeconds);
-    public static long ToUnixTimeMilliseconds(this DateTimeOffset time) => (long)Math.Floor((time.UtcDateTime - Epoch).TotalMilliseconds);
+    public static long ToUnixTimeSeconds(this DateTimeOffset time) => (long)Math.Floor((time.UtcDateTime - Epoch).Ticks / (decimal)TimeSpan.TicksPerSecond);
+    public static long ToUnixTimeMilliseconds(this DateTimeOffset time) => (long)Math.Floor((time.UtcDateTime - Epoch).Ticks / (decimal)TimeSpan.TicksPerMillisecond);
 }
 
 public static class NetShims

@@ -24,6 +24,12 @@ public class AsyncTests
         var canceled = Stop(new CancellationToken(true));
         Assert.That(await Caught(() => canceled), Is.InstanceOf<OperationCanceledException>());
         Assert.That(canceled.IsCanceled);
+
+        // GetResult on a task still running waits, then throws the task's own exception.
+        Task<int> Late() => TaskEx.Run(new Func<int>(() => { Thread.Sleep(50); throw new IOException("late"); }));
+        foreach (var getResult in new Action[] { () => ((Task)Late()).GetAwaiter().GetResult(), () => Late().GetAwaiter().GetResult(),
+            () => ((Task)Late()).ConfigureAwait(false).GetAwaiter().GetResult(), () => Late().ConfigureAwait(false).GetAwaiter().GetResult() })
+            Assert.Throws<IOException>(() => getResult());
     }
 
     [Test]

@@ -41,6 +41,7 @@ public class NetTests
             "/redirect" => "HTTP/1.1 302 Found\r\nLocation: /length\r\nContent-Length: 0\r\n\r\n",
             "/echo" => $"HTTP/1.1 200 OK\r\nContent-Length: {echo.Length}\r\n\r\n{echo}",
             "/last" => $"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {lastJson.Length}\r\n\r\n{lastJson}",
+            _ when path.StartsWith("/moved/") => $"HTTP/1.1 {path.Substring(7)} Moved\r\nLocation: /echo\r\nContent-Length: 0\r\n\r\n",
             _ => "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n",
         });
     }
@@ -60,10 +61,13 @@ public class NetTests
 
         var request = new HttpRequestMessage(HttpMethod.Post, "/echo") { Content = new StringContent("pi\u00f1g", Encoding.UTF8, "text/x-test") };
         request.Headers.TryAddWithoutValidation("x-kind", "own");
+        request.Headers.Add("Accept", new[] { "application/json", "text/plain" });
+        request.Content.Headers.Add("Content-Language", "de");
         var echo = await (await http.SendAsync(request)).Content.ReadAsStringAsync();
         Assert.That(echo, Does.StartWith("POST /echo HTTP/1.1\r\n").And.EndWith("\r\n\r\npi\u00f1g"));
         Assert.That(echo, Does.Contain("x-kind: own\r\n").And.Not.Contain("default").And.Contain("User-Agent: WelmeVo\r\n"));
-        Assert.That(echo, Does.Contain("Content-Type: text/x-test; charset=utf-8\r\nContent-Length: 5\r\n"));
+        Assert.That(echo, Does.Contain("Accept: application/json\r\nAccept: text/plain\r\n"));
+        Assert.That(echo, Does.Contain("Content-Type: text/x-test; charset=utf-8\r\nContent-Language: de\r\nContent-Length: 5\r\n"));
         var form = await http.PostAsync("/echo", new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("a b", "c&d") }));
         Assert.That(await form.Content.ReadAsStringAsync(), Does.EndWith("application/x-www-form-urlencoded\r\nContent-Length: 11\r\n\r\na%20b=c%26d"));
 
@@ -88,6 +92,14 @@ public class NetTests
         var redirect = await stay.GetAsync($"http://127.0.0.1:{server.Port}/redirect");
         Assert.That(redirect.StatusCode, Is.EqualTo(HttpStatusCode.Found));
         Assert.That(redirect.Headers.Location.OriginalString, Is.EqualTo("/length"));
+        // A 301/302 turns only a POST into a GET without its body, a 303 every method but HEAD; 307 keeps the request.
+        foreach (var (method, code, kept) in new[] { ("PUT", 302, true), ("HEAD", 302, true), ("POST", 301, false), ("DELETE", 303, false), ("HEAD", 303, true), ("POST", 307, true) })
+        {
+            var moved = await http.SendAsync(new HttpRequestMessage(new HttpMethod(method), $"/moved/{code}") { Content = new StringContent("body") });
+            Assert.That(moved.RequestMessage.Method.Method, Is.EqualTo(kept ? method : "GET"), $"{method} {code}");
+            if (method != "HEAD")
+                Assert.That(await moved.Content.ReadAsStringAsync(), Does.StartWith((kept ? method : "GET") + " /echo ").And.EndWith(kept ? "\r\n\r\nbody" : "\r\n\r\n"));
+        }
 
         var missing = await http.GetAsync("/missing");
         var error = Assert.Throws<HttpRequestException>(() => missing.EnsureSuccessStatusCode());
@@ -190,8 +202,11 @@ public class NetTests
             var middle = Certificates.Issue("Middle", OtherKey.Public, Certificates.TestCa, Certificates.TestCaKey, ca: ca);
             var leaf = Certificates.Issue("host.test", LeafKey.Public, middle, OtherKey.Private, names: "host.test");
             Assert.That(LegacyTls.Check([leaf, middle], "host.test", now), ca ? Is.Null : Is.EqualTo("The website's certificate chain is broken."));
-            Assert.That(LegacyTls.Check([leaf], "host.test", now), Is.EqualTo("The website's certificate isn't from a trusted authority."));
+            if (ca) Assert.That(LegacyTls.Check([leaf], "host.test", now), Is.EqualTo("The website's certificate isn't from a trusted authority."));
         }
+        // A leaf that names the trusted CA as its issuer but is signed by another key.
+        var forged = Certificates.Issue("host.test", LeafKey.Public, Certificates.TestCa, OtherKey.Private, names: "host.test");
+        Assert.That(LegacyTls.Check([forged], "host.test", now), Is.EqualTo("The website's certificate isn't from a trusted authority."));
         Assert.That(LegacyTls.Check([], "host.test", now), Is.EqualTo("The website sent no certificate."));
     }
 

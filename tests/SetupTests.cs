@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using NUnit.Framework;
@@ -59,6 +61,7 @@ public class SetupTests
         var stopped = await Caught(() => Installer.InstallAsync(release, folder, false, progress, default));
         Assert.That(File.ReadAllText(Path.Combine(folder, "VetraBLOX.exe")), Does.StartWith("Placeholder"));
         Assert.That(File.Exists(Path.Combine(folder, "content", "settings.json")));
+        Assert.That(File.Exists(Path.Combine(folder, "VetraBLOX Setup.exe")), "the kept copy of the setup");
         var statuses = progress.Reports.Select(r => r.Status).ToList();
         Assert.That(statuses, Has.Some.StartsWith("Downloading VetraBLOX 1.4.2..."));
         Assert.That(statuses, Contains.Item("Checking the download...").And.Contains("Installing..."));
@@ -79,6 +82,39 @@ public class SetupTests
         {
             var error = await Caught(() => Installer.InstallAsync(refusal.Value.Release, refusal.Value.Folder, false, new Recorder(), default));
             Assert.That(error?.Message, Is.EqualTo(refusal.Key));
+        }
+    }
+
+    [Test]
+    public async Task InstallRefusesUnexpectedDetailsAndNamesOutsideTheFolder()
+    {
+        Installer.SetBeta(false);
+        var zip = ShimTests.Zip(("VetraBLOX/../../x.txt", [1], 0));
+        var sha = Hex.Of(CryptoEx.Sha256(zip));
+        var details = "";
+        using var server = new Loopback(stream =>
+        {
+            var body = Loopback.ReadHead(stream).Contains(" /downloads/") ? Encoding.GetEncoding(28591).GetString(zip) : details;
+            Loopback.Write(stream, $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\n\r\n{body}");
+        });
+        var site = Environment.GetEnvironmentVariable("WELMEVO_SITE");
+        Environment.SetEnvironmentVariable("WELMEVO_SITE", $"http://127.0.0.1:{server.Port}");
+        try
+        {
+            foreach (var (url, hash, size) in new[] { ("/downloads/beta/WelmeVo.zip", sha, zip.Length), ("/downloads/WelmeVo.zip", sha.Substring(1), zip.Length), ("/downloads/WelmeVo.zip", sha, 0) })
+            {
+                details = $"{{\"version\":\"1.4.2\",\"url\":\"{url}\",\"sha256\":\"{hash}\",\"size\":{size}}}";
+                Assert.That((await Caught(() => Installer.LatestAsync(default)))?.Message, Is.EqualTo("The website sent unexpected download details."), details);
+            }
+            details = $"{{\"version\":\"1.4.2\",\"url\":\"/downloads/WelmeVo.zip\",\"sha256\":\"{sha}\",\"size\":{zip.Length}}}";
+            var folder = NewFolder();
+            var error = await Caught(async () => await Installer.InstallAsync(await Installer.LatestAsync(default), folder, false, new Recorder(), default));
+            Assert.That(error?.Message, Is.EqualTo("The download has a bad file name in it."));
+            Assert.That(File.Exists(Path.Combine(folder, "../../x.txt")), Is.False);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WELMEVO_SITE", site);
         }
     }
 

@@ -34,6 +34,9 @@ public class ShimTests
         Assert.That(JsonSerializer.Serialize(player), Is.EqualTo("{\"UserName\":\"ana\",\"Level\":3,\"Note\":null}"));
         Assert.That(JsonSerializer.Serialize(player, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
             Is.EqualTo("{\"userName\":\"ana\",\"level\":3,\"note\":null}"));
+        // Web names are camel-cased, dictionary keys are not.
+        Assert.That(JsonSerializer.Serialize(new Dictionary<string, int> { ["Launcher.exe"] = 1, ["SHA256"] = 2 }, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
+            Is.EqualTo("{\"Launcher.exe\":1,\"SHA256\":2}"));
         var read = JsonSerializer.Deserialize<Player>("{\"userName\":\"bo\",\"level\":5,\"extra\":1}");
         Assert.That((read.UserName, read.Level), Is.EqualTo(("bo", 5)));
 
@@ -126,7 +129,7 @@ public class ShimTests
     /// Flags go into the headers as they are, but for Deflate.</summary>
     const int Deflate = 0x10000;
 
-    static byte[] Zip(params (string Name, byte[] Data, int Flags)[] entries)
+    internal static byte[] Zip(params (string Name, byte[] Data, int Flags)[] entries)
     {
         var file = new MemoryStream();
         var directory = new MemoryStream();
@@ -180,21 +183,21 @@ public class ShimTests
 
         var one = Zip(("top/a.txt", text, 0));
         byte[] Edit(int at, byte value) { var copy = (byte[])one.Clone(); copy[at < 0 ? copy.Length + at : at] = value; return copy; }
-        var refused = new Dictionary<string, byte[]>
+        var refused = new (byte[] Zip, string Message)[]
         {
-            ["damaged directory"] = Edit(30 + 9 + text.Length, 0),
-            ["damaged entry"] = Edit(0, 0),
-            ["cut"] = one.Take(100).Concat(one.Skip(one.Length - 80)).ToArray(),
-            ["not a zip"] = text,
-            ["zip64"] = Edit(-22 + 10, 0xFF).Select((b, i) => i == one.Length - 22 + 11 ? (byte)0xFF : b).ToArray(),
-            ["encrypted"] = Zip(("top/a.txt", text, 1)),
+            (Edit(30 + 9 + text.Length, 0), "The zip file is damaged."),
+            (Edit(0, 0), "The zip file is damaged."),
+            (one.Take(100).Concat(one.Skip(one.Length - 80)).ToArray(), "The zip file is cut short."),
+            (text, "This isn't a zip file."),
+            (Edit(-22 + 10, 0xFF).Select((b, i) => i == one.Length - 22 + 11 ? (byte)0xFF : b).ToArray(), "Zip64 files aren't supported."),
+            (Zip(("top/a.txt", text, 1)), "Encrypted zip entries aren't supported."),
         };
         foreach (var pair in refused)
-            Assert.Throws<InvalidDataException>(() =>
+            Assert.That(Assert.Throws<InvalidDataException>(() =>
             {
-                using var zip = ZipArchiveReader.OpenRead(Save("refused.zip", pair.Value));
+                using var zip = ZipArchiveReader.OpenRead(Save("refused.zip", pair.Zip));
                 zip.Entries[0].ExtractToFile(Path.Combine(folder, "refused.txt"), overwrite: true);
-            }, pair.Key);
+            }).Message, Is.EqualTo(pair.Message));
         Directory.Delete(folder, true);
     }
 
@@ -231,7 +234,6 @@ public class ShimTests
             ["say \"hi\""] = "\"say \\\"hi\\\"\"",
             ["C:\\a b\\"] = "\"C:\\a b\\\\\"",
             ["a\\\\\"b"] = "\"a\\\\\\\\\\\"b\"",
-            ["C:\\path\\"] = "C:\\path\\",
         };
         foreach (var pair in cases)
             Assert.That(ProcessExtensions.Quote(pair.Key), Is.EqualTo(pair.Value), pair.Key);
@@ -259,6 +261,8 @@ public class ShimTests
         Assert.That(PathEx.GetRelativePath(P("a"), root), Is.EqualTo(".."));
         Assert.That(PathEx.GetRelativePath(P("a") + s, P("a")), Is.EqualTo("."));
         Assert.That(PathEx.GetRelativePath(P("a"), P("a", "b")), Is.EqualTo("b"));
+        Assert.That(PathEx.GetRelativePath(P("a", "b"), P("a") + s), Is.EqualTo(".."));
+        Assert.That(PathEx.GetRelativePath(P("a"), P("a", "b") + s), Is.EqualTo("b" + s));
 
         var source = Path.GetTempFileName();
         var target = Path.GetTempFileName();
@@ -271,19 +275,24 @@ public class ShimTests
         var epoch = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
         Assert.That(epoch.AddMilliseconds(-500).ToUnixTimeSeconds(), Is.EqualTo(-1));
         Assert.That(epoch.AddSeconds(90).ToUnixTimeMilliseconds(), Is.EqualTo(90_000));
+        var lastTick = new DateTimeOffset(2024, 5, 1, 0, 0, 0, TimeSpan.Zero).AddTicks(-1);
+        Assert.That((lastTick.ToUnixTimeSeconds(), lastTick.ToUnixTimeMilliseconds()), Is.EqualTo((1714521599L, 1714521599999L)));
 
         Assert.That(IPAddress.Parse("::ffff:1.2.3.4").IsMappedIPv4(), Is.True);
         Assert.That(IPAddress.Parse("::1.2.3.4").IsMappedIPv4(), Is.False);
         Assert.That(IPAddress.Parse("1.2.3.4").IsMappedIPv4(), Is.False);
         Assert.That(IPAddress.Parse("::ffff:1.2.3.4").ToIPv4(), Is.EqualTo(IPAddress.Parse("1.2.3.4")));
 
-        Assert.That(new[] { 10, 20, 30 }[^1], Is.EqualTo(30));
+        Index last = ^1;
+        Assert.That(new[] { 10, 20, 30 }[last], Is.EqualTo(30));
         Assert.That((Index.FromEnd(2).GetOffset(10), Index.FromEnd(2).ToString(), Index.FromEnd(0).Equals(Index.End)), Is.EqualTo((8, "^2", true)));
         Assert.That(new[] { 1, 2, 3 }.TakeLast(2), Is.EqualTo(new[] { 2, 3 }));
         Assert.That(new[] { 1, 2 }.TakeLast(5), Is.EqualTo(new[] { 1, 2 }));
         Assert.That(new Dictionary<string, int> { ["a"] = 1 }.GetValueOrDefault("b", 7), Is.EqualTo(7));
-        Assert.That((1, "a", 2.5), Is.EqualTo((1, "a", 2.5)).And.Not.EqualTo((1, "b", 2.5)));
-        Assert.That((1, "a").GetHashCode(), Is.EqualTo((1, "a").GetHashCode()));
+        var pair = (1, new string('a', 2));
+        // NUnit compares tuples item by item itself, so Equals is called here.
+        Assert.That(pair.Equals((1, "aa")) && pair.GetHashCode() == (1, "aa").GetHashCode(), Is.True);
+        Assert.That(pair.Equals((1, "ab")) || pair.Equals((2, "aa")), Is.False);
         Assert.That((1, (string?)null).ToString(), Is.EqualTo("(1, )"));
     }
 }

@@ -13,7 +13,7 @@ static class Program
     [STAThread]
     static void Main(string[] args)
     {
-        // The beta setup is this same program under the beta name (Installer.SetupName).
+        // The beta setup is this same program under a file name with "Beta" in it, such as Installer.SetupName.
         Installer.SetBeta(Path.GetFileName(Application.ExecutablePath).Contains("Beta"));
         if (Array.IndexOf(args, "/uninstall") >= 0)
         {

@@ -328,8 +328,9 @@ namespace System.Net.Http
                 {
                     linked.CancelAfter(Timeout);
                     // A 301/302/303/307/308 with a Location is followed (up to 50 times) unless the
-                    // handler turns that off. 307 and 308 repeat the request as it was; the others
-                    // go on with a GET without a body, as browsers do.
+                    // handler turns that off. A 303 goes on with a GET without a body (a HEAD stays
+                    // a HEAD), a 301/302 does so only for a POST; the others repeat the request as
+                    // it was.
                     for (int hops = 0; ; hops++)
                     {
                         var response = Exchange(request, option, linked);
@@ -340,7 +341,7 @@ namespace System.Net.Http
                             return response;
                         response.Dispose();
                         request.RequestUri = new Uri(response.RequestMessage.RequestUri, location);
-                        if (code != 307 && code != 308 && request.Method != HttpMethod.Head)
+                        if (code == 303 ? request.Method.Method != "HEAD" : (code == 301 || code == 302) && request.Method.Method == "POST")
                         {
                             request.Method = HttpMethod.Get;
                             request.Content = null;

@@ -47,14 +47,14 @@ namespace System.Net.Http
                 // This is what lets a body with no size be read until the end of the stream.
                 request.Append("Connection: close\r\n");
 
-                HashSet<string> sent = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                // Request-specific headers come before the defaults, so a request header wins over
-                // a default with the same name. The set ignores case, so "accept" and "Accept" are
-                // sent once.
-                foreach (var (name, value) in own.All().Concat(defaults.All()))
+                HashSet<string> sent = new HashSet<string>(own.All().Select(h => h.Name), StringComparer.OrdinalIgnoreCase);
+                // Request-specific headers come before the defaults, and every value of them is
+                // sent. A default is left out when the request has its own of that name; the set
+                // ignores case, so "accept" replaces a default "Accept".
+                foreach (var (name, value) in own.All().Concat(defaults.All().Where(h => !sent.Contains(h.Name)).ToList()))
                 {
-                    if (sent.Add(name))
-                        request.Append(name).Append(": ").Append(value).Append("\r\n");
+                    sent.Add(name);
+                    request.Append(name).Append(": ").Append(value).Append("\r\n");
                 }
                 if (!sent.Contains("User-Agent"))
                     request.Append("User-Agent: WelmeVo\r\n");
@@ -65,6 +65,9 @@ namespace System.Net.Http
                 {
                     if (contentHeaders?.ContentType != null)
                         request.Append("Content-Type: ").Append(contentHeaders.ContentType).Append("\r\n");
+                    // The content's other headers (Content-Language, Content-Disposition...) go with it.
+                    foreach (var (name, value) in contentHeaders?.All() ?? Enumerable.Empty<(string, string)>())
+                        request.Append(name).Append(": ").Append(value).Append("\r\n");
                     request.Append("Content-Length: ").Append(body != null ? body.Length : 0).Append("\r\n");
                 }
                 request.Append("\r\n");

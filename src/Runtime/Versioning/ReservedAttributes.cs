@@ -587,11 +587,10 @@ namespace System.Runtime.CompilerServices
 
         public void GetResult()
         {
-            // GetResult can be called on a task that has not finished. Wait blocks the calling
-            // thread until it finishes.
-            if (!task.IsCompleted) task.Wait(); // ensure it's completed
-            // Wait may already have thrown an AggregateException for a failed task. Otherwise this
-            // throws the unwrapped exception.
+            // GetResult can be called on a task that has not finished. Waiting on its handle blocks
+            // the calling thread until it finishes without throwing, so the exception thrown is
+            // always the unwrapped one.
+            if (!task.IsCompleted) ((IAsyncResult)task).AsyncWaitHandle.WaitOne(); // ensure it's completed
             TaskResults.ThrowIfFailed(task);
         }
     }
@@ -623,7 +622,7 @@ namespace System.Runtime.CompilerServices
         {
             // Blocks only when called before completion. The normal await path calls this after
             // the continuation has run.
-            if (!task.IsCompleted) task.Wait(); // ensure it's completed
+            if (!task.IsCompleted) ((IAsyncResult)task).AsyncWaitHandle.WaitOne(); // ensure it's completed
             TaskResults.ThrowIfFailed(task);
             // Reached only for a task that ran to completion, so Result does not throw here.
             return task.Result;
@@ -707,7 +706,7 @@ namespace System.Runtime.CompilerServices
             public void GetResult()
             {
                 // Same blocking fallback as TaskAwaiter.GetResult.
-                if (!task.IsCompleted) task.Wait(); // ensure it's completed
+                if (!task.IsCompleted) ((IAsyncResult)task).AsyncWaitHandle.WaitOne(); // ensure it's completed
                 TaskResults.ThrowIfFailed(task);
             }
         }
@@ -758,7 +757,7 @@ namespace System.Runtime.CompilerServices
             public TResult GetResult()
             {
                 // Blocks only if called before completion.
-                if (!task.IsCompleted) task.Wait(); // ensure it's completed
+                if (!task.IsCompleted) ((IAsyncResult)task).AsyncWaitHandle.WaitOne(); // ensure it's completed
                 TaskResults.ThrowIfFailed(task);
                 // Only reached after ThrowIfFailed, so the task ran to completion.
                 return task.Result;

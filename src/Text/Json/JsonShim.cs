@@ -36,9 +36,10 @@ namespace System.Text.Json
         /// </summary>
         internal JsonSerializerSettings Settings() => new JsonSerializerSettings
         {
-            // Web means camelCase names; otherwise it's the names as written.
-            ContractResolver = Web ? (Newtonsoft.Json.Serialization.IContractResolver)new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
-                                   : new Newtonsoft.Json.Serialization.DefaultContractResolver(),
+            // Web means camelCase property names (dictionary keys stay as they are); otherwise it's
+            // the names as written.
+            ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver
+                { NamingStrategy = Web ? new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy() : null },
             Formatting = WriteIndented ? Formatting.Indented : Formatting.None,
             NullValueHandling = NullValueHandling.Include,   // STJ writes nulls
             MissingMemberHandling = MissingMemberHandling.Ignore,
