@@ -204,6 +204,10 @@ public class NetTests
             Assert.That(LegacyTls.Check([leaf, middle], "host.test", now), ca ? Is.Null : Is.EqualTo("The website's certificate chain is broken."));
             if (ca) Assert.That(LegacyTls.Check([leaf], "host.test", now), Is.EqualTo("The website's certificate isn't from a trusted authority."));
         }
+        // A chain that ends in a self-signed CA of its own.
+        var own = Certificates.Issue("Own CA", OtherKey.Public, null, OtherKey.Private, ca: true);
+        Assert.That(LegacyTls.Check([Certificates.Issue("host.test", LeafKey.Public, own, OtherKey.Private, names: "host.test"), own], "host.test", now),
+            Is.EqualTo("The website's certificate isn't from a trusted authority."));
         // A leaf that names the trusted CA as its issuer but is signed by another key.
         var forged = Certificates.Issue("host.test", LeafKey.Public, Certificates.TestCa, OtherKey.Private, names: "host.test");
         Assert.That(LegacyTls.Check([forged], "host.test", now), Is.EqualTo("The website's certificate isn't from a trusted authority."));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -7,7 +8,9 @@ using System.Windows.Forms;
 
 namespace WelmeVoSetup;
 
-/// <summary>Starts the setup: the install window, or with /uninstall the removal of the install.</summary>
+/// <summary>Starts the setup: the install window, or with /uninstall the removal of the install. The
+/// kept copy inside the folder hands the removal to a copy of itself outside it, started with
+/// /uninstall, the folder and its process id: that copy waits for it to end.</summary>
 static class Program
 {
     [STAThread]
@@ -15,12 +18,30 @@ static class Program
     {
         // The beta setup is this same program under a file name with "Beta" in it, such as Installer.SetupName.
         Installer.SetBeta(Path.GetFileName(Application.ExecutablePath).Contains("Beta"));
-        if (Array.IndexOf(args, "/uninstall") >= 0)
+        var at = Array.IndexOf(args, "/uninstall");
+        if (at >= 0)
         {
             string outcome;
             try
             {
-                Installer.Uninstall(Installer.InstalledFolder() ?? Path.GetDirectoryName(Application.ExecutablePath)!);
+                var handedOn = args.Length > at + 2;
+                var folder = handedOn ? args[at + 1] : Installer.InstalledFolder() ?? Path.GetDirectoryName(Application.ExecutablePath)!;
+                if (handedOn)
+                    try { Process.GetProcessById(int.Parse(args[at + 2])).WaitForExit(); } catch (ArgumentException) { } // it has ended already
+                else if (Application.ExecutablePath.StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    // A running program's file can't be deleted, and RunningFrom(folder) would count this one.
+                    var copy = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "WelmeVo-uninstall-" + Guid.NewGuid().ToString("N"))).FullName,
+                        Path.GetFileName(Application.ExecutablePath));
+                    File.Copy(Application.ExecutablePath, copy);
+                    var start = new ProcessStartInfo(copy);
+                    start.AddArgument("/uninstall");
+                    start.AddArgument(folder);
+                    start.AddArgument(Process.GetCurrentProcess().Id.ToString());
+                    Process.Start(start);
+                    return;
+                }
+                Installer.Uninstall(folder);
                 outcome = Installer.AppName + " was uninstalled.";
             }
             catch (Exception e)
@@ -75,8 +96,8 @@ sealed class SetupWindow : Form
         install.Enabled = false;
         try
         {
-            if (Installer.IsBeta && Installer.BetaToken is null
-                && await Installer.BetaLoginAsync(name.Text, password.Text, closing.Token) is { } error)
+            // Each click signs in with what the boxes hold, so another account can be tried.
+            if (Installer.IsBeta && await Installer.BetaLoginAsync(name.Text, password.Text, closing.Token) is { } error)
             {
                 status.Text = error;
                 return;
@@ -87,7 +108,8 @@ sealed class SetupWindow : Form
         }
         catch (Exception problem)
         {
-            status.Text = problem.Message;
+            // The innermost message says why: a refused certificate's reason travels inside TLS's alert.
+            status.Text = problem.GetBaseException().Message;
         }
         finally
         {

@@ -452,8 +452,9 @@ namespace System.Net.Http
                 }
 
                 // Intermediates are searched only among the certificates after the leaf. Each one
-                // must match the issuer name and verify the signature.
-                X509Certificate issuer = chain.Skip(1).FirstOrDefault(c => c.SubjectDN.Equivalent(current.IssuerDN) && SignedBy(current, c));
+                // must match the issuer name and verify the signature; a self-signed one that isn't
+                // bundled is no issuer of its own.
+                X509Certificate issuer = chain.Skip(1).FirstOrDefault(c => !c.Equals(current) && c.SubjectDN.Equivalent(current.IssuerDN) && SignedBy(current, c));
                 if (issuer == null)
                     return "The website's certificate isn't from a trusted authority.";
                 // GetBasicConstraints is below 0 for a certificate that is not a CA, and such a
