@@ -138,18 +138,18 @@ public class SetupTests
     public void UninstallRemovesTheFolderAndItsEntries()
     {
         Installer.SetBeta(false);
-        string Install(string linkTarget)
+        string Install(string linkSuffix = "")
         {
             var folder = Directory.CreateDirectory(NewFolder()).FullName;
             File.WriteAllText(Path.Combine(folder, "VetraBLOX.exe"), "launcher");
             using (var key = Registry.CurrentUser.CreateSubKey(Installer.UninstallKey)) key.SetValue("InstallLocation", folder);
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\welmevo\shell\open\command"))
-                key.SetValue("", "\"" + Path.Combine(linkTarget ?? folder, "VetraBLOX.exe") + "\" \"%1\"");
+                key.SetValue("", "\"" + Path.Combine(folder + linkSuffix, "VetraBLOX.exe") + "\" \"%1\"");
             return folder;
         }
         string? Link() => Registry.CurrentUser.OpenSubKey(@"Software\Classes\welmevo\shell\open\command")?.GetValue("") as string;
 
-        var installed = Install(null!);
+        var installed = Install();
         Assert.That(Installer.InstalledFolder(), Is.EqualTo(installed));
         Installer.Uninstall(installed);
         Assert.That(Directory.Exists(installed), Is.False);
@@ -157,10 +157,10 @@ public class SetupTests
         Assert.That(Link(), Is.Null);
         Assert.That(Installer.InstalledFolder(), Is.Null);
 
-        // A welmevo:// link that points at another install stays.
-        var other = Install(Path.Combine(temp, "elsewhere"));
+        // A welmevo:// link that points at another install stays, such as beta's beside stable.
+        var other = Install(" Beta");
         Installer.Uninstall(other);
-        Assert.That(Link(), Does.Contain("elsewhere"));
+        Assert.That(Link(), Does.Contain(" Beta"));
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\welmevo");
 
         var empty = Directory.CreateDirectory(NewFolder()).FullName;

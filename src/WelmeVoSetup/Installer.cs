@@ -277,9 +277,10 @@ static class Installer
         if (Directory.Exists(StartMenuFolder) && !Directory.EnumerateFileSystemEntries(StartMenuFolder).Any())
             Directory.Delete(StartMenuFolder);
 
-        // Only drop the welmevo:// link if it points at this install.
+        // Only drop the welmevo:// link if it points into this install, not into a folder whose
+        // name starts the same ("VetraBLOX Beta" beside "VetraBLOX").
         using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\welmevo\shell\open\command"))
-            if ((command?.GetValue("") as string ?? "").IndexOf(folder, StringComparison.OrdinalIgnoreCase) >= 0)
+            if ((command?.GetValue("") as string ?? "").IndexOf(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0)
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\welmevo", throwOnMissingSubKey: false);
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
 
@@ -294,7 +295,8 @@ static class Installer
         {
             // Reading MainModule throws for protected or 64-bit processes. Those are treated as
             // not running from the folder, and each Process is disposed either way.
-            try { return p.MainModule?.FileName?.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) == true; }
+            // This setup itself doesn't count: it may be the copy kept in the folder.
+            try { return p.Id != Process.GetCurrentProcess().Id && p.MainModule?.FileName?.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) == true; }
             catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException) { return false; }
             finally { p.Dispose(); }
         });

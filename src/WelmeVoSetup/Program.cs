@@ -30,7 +30,7 @@ static class Program
                     try { Process.GetProcessById(int.Parse(args[at + 2])).WaitForExit(); } catch (ArgumentException) { } // it has ended already
                 else if (Application.ExecutablePath.StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
-                    // A running program's file can't be deleted, and RunningFrom(folder) would count this one.
+                    // A running program's file can't be deleted.
                     var copy = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "WelmeVo-uninstall-" + Guid.NewGuid().ToString("N"))).FullName,
                         Path.GetFileName(Application.ExecutablePath));
                     File.Copy(Application.ExecutablePath, copy);
