@@ -227,10 +227,10 @@ public static class FileEx
                 IO.File.Replace(source, destination, null);
                 return;
             }
-            catch (Exception ex) when (ex is IO.IOException or PlatformNotSupportedException or UnauthorizedAccessException)
+            catch (Exception ex) when ((ex is IO.IOException or PlatformNotSupportedException or UnauthorizedAccessException) && IO.File.Exists(source))
             {
                 // Falls back to delete then move, so a failure between the two loses the old
-                // destination.
+                // destination. A missing source fails Replace itself and leaves the destination.
                 IO.File.Delete(destination);
             }
         }

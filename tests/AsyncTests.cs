@@ -103,6 +103,10 @@ public class AsyncTests
         Assert.That(await Caught(() => slow.WaitAsync(TimeSpan.FromMilliseconds(20))), Is.TypeOf<TimeoutException>());
         Assert.That(await Caught(() => slow.WaitAsync(CancelSource.After(20).Token)), Is.InstanceOf<OperationCanceledException>());
         Assert.That(await TaskEx.FromResult(5).WaitAsync(TimeSpan.FromSeconds(1)), Is.EqualTo(5));
+        // A task that wins leaves no timer behind, even with a token that never fires.
+        var pending = PendingTimers;
+        await TaskEx.CompletedTask.WaitAsync(new CancellationTokenSource().Token);
+        Assert.That(PendingTimers, Is.LessThanOrEqualTo(pending));
 
         var later = new CancellationTokenSource();
         later.CancelAfter(10_000);

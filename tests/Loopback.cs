@@ -203,4 +203,8 @@ static class Run
         catch (Exception e) { return e; }
         return null;
     }
+
+    /// <summary>How many Delay timers TaskEx holds on to.</summary>
+    public static int PendingTimers =>
+        ((System.Collections.Generic.HashSet<Timer>)typeof(TaskEx).GetField("PendingTimers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!).Count;
 }

@@ -66,10 +66,18 @@ public class ShimTests
         Assert.That(await Caught(() => waiting), Is.InstanceOf<OperationCanceledException>());
         Assert.That(await sender.SendAsync([7, 8], (IPEndPoint)receiver.Client.LocalEndPoint), Is.EqualTo(2));
         Assert.That((await receiver.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer, Is.EqualTo(new byte[] { 7, 8 }));
+        var pending = PendingTimers;
+        await sender.SendAsync([9], (IPEndPoint)receiver.Client.LocalEndPoint);
+        Assert.That((await receiver.ReceiveAsync(new CancellationTokenSource().Token)).Buffer, Is.EqualTo(new byte[] { 9 }));
+        Assert.That(PendingTimers, Is.LessThanOrEqualTo(pending));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        Assert.That(await Caught(() => listener.AcceptTcpClientAsync(CancelSource.After(50).Token).WaitAsync(TimeSpan.FromSeconds(5))), Is.InstanceOf<OperationCanceledException>());
+        listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using (var late = new TcpClient())
+            Assert.That(await Caught(() => late.ConnectAsync("127.0.0.1", port, new CancellationToken(true))), Is.InstanceOf<OperationCanceledException>());
         var accepting = listener.AcceptTcpClientAsync();
         using var client = new TcpClient();
         await client.ConnectAsync("127.0.0.1", port);
@@ -270,6 +278,8 @@ public class ShimTests
         File.WriteAllText(target, "old");
         FileEx.Move(source, target, overwrite: true);
         Assert.That((File.Exists(source), File.ReadAllText(target)), Is.EqualTo((false, "new")));
+        Assert.Throws<FileNotFoundException>(() => FileEx.Move(source, target, overwrite: true));
+        Assert.That(File.ReadAllText(target), Is.EqualTo("new"));
         File.Delete(target);
 
         var epoch = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);

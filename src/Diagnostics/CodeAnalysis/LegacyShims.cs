@@ -171,18 +171,18 @@ namespace System.IO
     public static class FileAsync
     {
         public static Task<string> ReadAllTextAsync(string path, CancellationToken token = default(CancellationToken)) =>
-            TaskEx.Run(() => File.ReadAllText(path));
+            TaskEx.Run(() => File.ReadAllText(path), token);
 
         public static Task<byte[]> ReadAllBytesAsync(string path, CancellationToken token = default(CancellationToken)) =>
-            TaskEx.Run(() => File.ReadAllBytes(path));
+            TaskEx.Run(() => File.ReadAllBytes(path), token);
 
         public static Task WriteAllTextAsync(string path, string text,
             CancellationToken token = default(CancellationToken)) =>
-            TaskEx.Run(() => File.WriteAllText(path, text));
+            TaskEx.Run(() => File.WriteAllText(path, text), token);
 
         public static Task WriteAllBytesAsync(string path, byte[] bytes,
             CancellationToken token = default(CancellationToken)) =>
-            TaskEx.Run(() => File.WriteAllBytes(path, bytes));
+            TaskEx.Run(() => File.WriteAllBytes(path, bytes), token);
     }
 }
 

@@ -626,9 +626,10 @@ namespace System.Net.Http.Json
                 return await response.Content.ReadFromJsonAsync<T>(default(CancellationToken));
         }
 
-        public static Task<T> GetFromJsonAsync<T>(this HttpClient client, string uri, JsonSerializerOptions options, CancellationToken token = default(CancellationToken))
+        public static async Task<T> GetFromJsonAsync<T>(this HttpClient client, string uri, JsonSerializerOptions options, CancellationToken token = default(CancellationToken))
         {
-            return GetFromJsonAsync<T>(client, uri, token);
+            using (HttpResponseMessage response = (await client.GetAsync(uri, token)).EnsureSuccessStatusCode())
+                return await response.Content.ReadFromJsonAsync<T>(options, default(CancellationToken));
         }
 
         public static async Task<T> GetFromJsonAsync<T>(this HttpClient client, Uri uri, CancellationToken token = default(CancellationToken))

@@ -58,9 +58,11 @@ namespace System.Net.Sockets
                 if (token.CanBeCanceled)
                 {
                     // An infinite delay never completes on its own, only when the token is
-                    // cancelled.
-                    Task cancelled = TaskEx.Delay(Timeout.Infinite, token);
+                    // cancelled, or when the receive has won and stop ends it.
+                    using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    Task cancelled = TaskEx.Delay(Timeout.Infinite, stop.Token);
                     var done = await TaskEx.WhenAny(receive, cancelled);
+                    stop.Cancel();
                     // On cancellation the receive stays in Pending. The next ReceiveAsync awaits
                     // it and gets that datagram.
                     if (done != receive)
@@ -95,16 +97,22 @@ namespace System.Net.Sockets
             }
         }
 
-        /// <summary>TcpListener.AcceptTcpClientAsync built on the Begin/End pair.</summary>
-        public static Task<TcpClient> AcceptTcpClientAsync(this TcpListener listener, CancellationToken token = default)
+        /// <summary>TcpListener.AcceptTcpClientAsync built on the Begin/End pair. The pair can't be
+        /// cancelled, so <paramref name="token"/> stops the listener; Start it again to go on.</summary>
+        public static async Task<TcpClient> AcceptTcpClientAsync(this TcpListener listener, CancellationToken token = default)
         {
-            return Task<TcpClient>.Factory.FromAsync(listener.BeginAcceptTcpClient, listener.EndAcceptTcpClient, null);
+            using (token.Register(listener.Stop))
+                try { return await Task<TcpClient>.Factory.FromAsync(listener.BeginAcceptTcpClient, listener.EndAcceptTcpClient, null); }
+                // A stopped listener refuses with InvalidOperationException (ObjectDisposedException is one).
+                catch (Exception e) when (e is InvalidOperationException or SocketException && token.IsCancellationRequested) { throw new OperationCanceledException(token); }
         }
 
-        /// <summary>TcpClient.ConnectAsync built on the Begin/End pair.</summary>
-        public static Task ConnectAsync(this TcpClient client, string host, int port, CancellationToken token = default)
+        /// <summary>TcpClient.ConnectAsync built on the Begin/End pair; <paramref name="token"/> closes its socket.</summary>
+        public static async Task ConnectAsync(this TcpClient client, string host, int port, CancellationToken token = default)
         {
-            return Task.Factory.FromAsync(client.BeginConnect, client.EndConnect, host, port, null);
+            using (token.Register(client.Client.Close))
+                try { await Task.Factory.FromAsync(client.BeginConnect, client.EndConnect, host, port, null); }
+                catch (Exception e) when (e is ObjectDisposedException or SocketException && token.IsCancellationRequested) { throw new OperationCanceledException(token); }
         }
     }
 }

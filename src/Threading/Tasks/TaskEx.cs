@@ -371,15 +371,16 @@ namespace System.Threading.Tasks
             // If the token fires, Delay is canceled and WhenAny still returns the Delay task, so
             // both timeout and cancellation take this branch. An infinite timeout becomes -1 in
             // Delay, so only the token can win against the task.
-            if (await WhenAny(task, Delay(timeout, token)) != task)
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
+            if (await WhenAny(task, Delay(timeout, stop.Token)) != task)
             {
                 // Checked before the timeout so that cancellation surfaces as
                 // OperationCanceledException rather than TimeoutException.
                 token.ThrowIfCancellationRequested();
-                // The timer registered by Delay is not stopped when the task wins the race. It
-                // stays in PendingTimers until it fires or the token is canceled.
                 throw new TimeoutException();
             }
+            // The task won the race: stopping the Delay takes its timer out of PendingTimers.
+            stop.Cancel();
             // The task is awaited only once it has finished, so this rethrows its fault or
             // cancellation instead of completing silently.
             await task;
@@ -417,12 +418,14 @@ namespace System.Threading.Tasks
         {
             // Same race as the non-generic WaitAsync. Losing to Delay means timeout or
             // cancellation, and the result is read only once the task has won.
-            if (await TaskEx.WhenAny(task, Delay(timeout, token)) != task)
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
+            if (await TaskEx.WhenAny(task, Delay(timeout, stop.Token)) != task)
             {
                 // Cancellation is reported ahead of timeout when both could apply.
                 token.ThrowIfCancellationRequested();
                 throw new TimeoutException();
             }
+            stop.Cancel();
             // Awaiting rethrows a fault of the finished task, or gives its result.
             return await task;
         }

@@ -211,7 +211,7 @@ namespace System.Net.Http.Headers
             foreach (var p in parts.Skip(1))
             {
                 var index = p.IndexOf('=');
-                if (index > 0)
+                if (index > 0 && p.Substring(0, index).Trim().Length > 0)
                 {
                     res.Parameters.Add(new NameValueHeaderValue(p.Substring(0, index).Trim(), p.Substring(index + 1).Trim()));
                 }
