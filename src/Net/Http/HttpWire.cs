@@ -403,7 +403,7 @@ namespace System.Net.Http
     }
 
     // TLS 1.2/1.3 for older Windows versions, checked against the bundled root certificates
-    public static partial class LegacyTls
+    public static class LegacyTls
     {
         private static List<X509Certificate> LoadRoots()
         {
@@ -534,9 +534,19 @@ namespace System.Net.Http
         /// </summary>
         private static readonly Lazy<List<X509Certificate>> Roots = new Lazy<List<X509Certificate>>(LoadRoots);
 
-        private sealed partial class Client : DefaultTlsClient
+        private sealed class Client : DefaultTlsClient
         {
             private string host;
+
+            /// <summary>
+            /// BouncyCastle's own crypto does the TLS work, with fresh randomness for each
+            /// connection.
+            /// </summary>
+            public Client(string host)
+                : base(new Org.BouncyCastle.Tls.Crypto.Impl.BC.BcTlsCrypto(new Org.BouncyCastle.Security.SecureRandom()))
+            {
+                this.host = host;
+            }
 
             /// <summary>
             /// Only TLS 1.3 and 1.2 are offered.
@@ -561,19 +571,6 @@ namespace System.Net.Http
             }
 
             public override TlsAuthentication GetAuthentication() => new Authentication(host);
-        }
-
-        private sealed partial class Client
-        {
-            /// <summary>
-            /// BouncyCastle's own crypto does the TLS work, with fresh randomness for each
-            /// connection.
-            /// </summary>
-            public Client(string host)
-                : base(new Org.BouncyCastle.Tls.Crypto.Impl.BC.BcTlsCrypto(new Org.BouncyCastle.Security.SecureRandom()))
-            {
-                this.host = host;
-            }
         }
 
         private sealed class Authentication : TlsAuthentication
