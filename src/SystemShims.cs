@@ -104,8 +104,7 @@ public static class ProcessExtensions
         return sb.Append('\"').ToString();
     }
 
-    public static 
-    Threading.Tasks.Task WaitForExitAsync(this Diagnostics.Process process, Threading.CancellationToken token = default)
+    public static Threading.Tasks.Task WaitForExitAsync(this Diagnostics.Process process, Threading.CancellationToken token = default)
         => Threading.Tasks.TaskEx.Run(() =>
         {
             // Polls every 250 ms so cancellation is noticed within about a quarter second;
@@ -285,16 +284,14 @@ public static class NetShims
         return new Net.IPAddress([bytes[12], bytes[13], bytes[14], bytes[15]]);
     }
 
-    public static
-    Threading.Tasks.Task<Net.HttpListenerContext> GetContextAsync(this Net.HttpListener listener)
+    public static Threading.Tasks.Task<Net.HttpListenerContext> GetContextAsync(this Net.HttpListener listener)
         => Threading.Tasks.Task<Net.HttpListenerContext>.Factory.FromAsync(
             listener.BeginGetContext, listener.EndGetContext, null);
 }
 
 public static class DnsEx
 {
-    public static 
-    Threading.Tasks.Task<Net.IPAddress[]> GetHostAddressesAsync(string host)
+    public static Threading.Tasks.Task<Net.IPAddress[]> GetHostAddressesAsync(string host)
         => Threading.Tasks.Task<Net.IPAddress[]>.Factory.FromAsync(
             Net.Dns.BeginGetHostAddresses, Net.Dns.EndGetHostAddresses, host, null);
 }

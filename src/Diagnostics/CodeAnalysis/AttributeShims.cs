@@ -7,7 +7,7 @@ namespace System.Diagnostics.CodeAnalysis
     /// value.
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    [Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     sealed class MaybeNullWhenAttribute(bool returnValue) : Attribute
     {
         public bool ReturnValue { get; } = returnValue;
@@ -18,14 +18,14 @@ namespace System.Diagnostics.CodeAnalysis
     /// equals the value.
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    [Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     sealed class DoesNotReturnIfAttribute(bool parameterValue) : Attribute
     {
         public bool ParameterValue { get; } = parameterValue;
     }
 
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    [Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     sealed class DoesNotReturnAttribute : Attribute
     {
         public DoesNotReturnAttribute() { }
@@ -35,7 +35,7 @@ namespace System.Diagnostics.CodeAnalysis
     /// Signals that callers should pass a compile-time constant, optionally within Min and Max.
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    [Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     sealed class ConstantExpectedAttribute : Attribute
     {
         public object Min { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
@@ -271,8 +272,8 @@ namespace System.Net.Http
     public class FormUrlEncodedContent : ByteArrayContent
     {
         public FormUrlEncodedContent(IEnumerable<KeyValuePair<string, string>> pairs)
-            : base(Encoding.ASCII.GetBytes(string.Join("&", System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(pairs, p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? ""))))))
+            : base(Encoding.ASCII.GetBytes(string.Join("&",
+                pairs.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? "")).ToArray())))
         {
             Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
         }

@@ -60,10 +60,7 @@ namespace System.Runtime.CompilerServices
 
         public Type StateMachineType { get; }
     }
-}
 
-namespace System.Runtime.CompilerServices
-{
     /// <summary>
     /// Names the builder type used for async methods that return the decorated type. As with the
     /// attribute above, it is found by its full name.

@@ -150,7 +150,7 @@ namespace System.Threading.Tasks
         /// <param name="token">A cancellation token that can be used to cancel the wait operation.</param>
         /// <returns>A task that represents the time delay.</returns>
         public static Task Delay(TimeSpan delay, CancellationToken token)
-            => Delay(delay < TimeSpan.Zero ? -1 : (int)Math.Min(int.MaxValue, delay.TotalMilliseconds), token);
+            => Delay(delay < TimeSpan.Zero ? Timeout.Infinite : (int)Math.Min(int.MaxValue, delay.TotalMilliseconds), token);
 
         /// <summary>
         /// Creates a task that will complete after a specified time delay.
@@ -430,10 +430,7 @@ namespace System.Threading.Tasks
             return await task;
         }
     }
-}
 
-namespace System.Threading.Tasks
-{
     /// <summary>
     /// Used by WhenAll&lt;T&gt; to reproduce the single-versus-many exception shape of a direct
     /// await.
@@ -457,10 +454,7 @@ namespace System.Threading.Tasks
             }
         }
     }
-}
 
-namespace System.Threading.Tasks
-{
     [AsyncMethodBuilder(typeof(AsyncValueTaskMethodBuilder))]
     public readonly struct ValueTask
     {
